@@ -14,6 +14,7 @@ using TorroZo.Common.Infrastructure;
 using Serilog;
 using Serilog.Events;
 using Serilog.Extensions.Logging;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace TorroZo.Common.Hosting;
 
@@ -186,7 +187,7 @@ public abstract class OeApp
         {
             if (consoleOptions.EnableConsoleLogging)
             {
-                loggerConfig.WriteTo.Console(consoleOptions.MinimumLogLevel);
+                loggerConfig.WriteTo.Console(LevelConvert.ToSerilogLevel(consoleOptions.MinimumLogLevel));
             }
 
             if (consoleOptions.EnableFileLogging)
@@ -203,7 +204,7 @@ public abstract class OeApp
                 // 1024 * 1024 bytes).
                 loggerConfig.WriteTo.File(
                     logFilePath,
-                    consoleOptions.MinimumLogLevel,
+                    LevelConvert.ToSerilogLevel(consoleOptions.MinimumLogLevel),
                     outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
                     fileSizeLimitBytes: 1024 * 1024 * 1024, // 1 GB
                     rollingInterval: RollingInterval.Day,

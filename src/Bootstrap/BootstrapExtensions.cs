@@ -74,7 +74,7 @@ public static class BootstrapExtensions
                     return Array.Empty<Type>();
                 }
             })
-            .Where(t => !t.IsInterface && !t.IsAbstract && (typeof(IBootstrapProvider).IsAssignableFrom(t) || typeof(BaseBootstrapProvider).IsAssignableFrom(t)))
+            .Where(t => !t.IsInterface && !t.IsAbstract && (typeof(IBootstrapProvider).IsAssignableFrom(t) || typeof(BootstrapProviderBase).IsAssignableFrom(t)))
             .Distinct()
             .ToList();
 
@@ -100,7 +100,7 @@ public static class BootstrapExtensions
         services.AddSingleton<IAppConfig>((_) => appConfig);
         // Also registered under its runtime type, so consumers can ask for the concrete config
         // class directly.
-        services.AddSingleton(appConfig);
+        services.AddSingleton(appConfig.GetType(), appConfig);
         services.AddLogging(config => { config.AddConsole(); });
         // Cache and storage fail hard when configured but unresolved; the queue below only
         // degrades with a warning.

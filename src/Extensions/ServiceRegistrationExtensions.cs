@@ -354,14 +354,11 @@ public static class ServiceRegistrationExtensions
             // CRITICAL: Register the concrete BackgroundService FIRST
             services.AddSingleton(serviceType);
             
-            // CRITICAL: Use AddHostedService<T>() to automatically handle IHostedService registration
-            // This ensures IHostedService is properly registered once per hosted service type
-            var addHostedServiceMethod = typeof(ServiceCollectionHostedServiceExtensions)
-                .GetMethods()
-                .FirstOrDefault(m => m.Name == nameof(ServiceCollectionHostedServiceExtensions.AddHostedService) &&
-                                   m.IsGenericMethodDefinition &&
-                                   m.GetParameters().Length == 1 &&
-                                   m.GetParameters()[0].ParameterType == typeof(IServiceCollection))?.MakeGenericMethod(serviceType);
+            // CRITICAL: Register IHostedService as a forward to the concrete singleton, so the host
+            // starts the same instance that consumers get injected
+            var addHostedServiceMethod = typeof(ServiceRegistrationExtensions)
+                .GetMethod(nameof(AddHostedServiceForward), BindingFlags.NonPublic | BindingFlags.Static)
+                ?.MakeGenericMethod(serviceType);
             
             // Reflection failures are only written to the console, not rethrown. The concrete
             // singleton is already registered, so the type can resolve even if it never starts as
@@ -425,6 +422,13 @@ public static class ServiceRegistrationExtensions
             }
         }
     }
+
+    /// <summary>
+    /// AddHostedService with a factory that resolves the concrete singleton; a later forward for the
+    /// same type is skipped as a duplicate.
+    /// </summary>
+    private static void AddHostedServiceForward<T>(IServiceCollection services) where T : class, IHostedService
+        => services.AddHostedService(provider => provider.GetRequiredService<T>());
 
     /// <summary>
     /// Checks if a type implements a given interface hierarchically.

@@ -3,7 +3,6 @@ using Microsoft.Extensions.Logging;
 using TorroZo.Common.Hosting.ModelTransformation;
 using TorroZo.Common.ModelTransformation;
 using TorroZo.Services.ModelTransformation;
-using ITransformerDiscoveryService = TorroZo.Common.Hosting.ModelTransformation.ITransformerDiscoveryService;
 
 namespace TorroZo.Common.Hosting.ModelTransformation;
 

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using TorroZo.Common.Hosting.Configuration;
 
 namespace TorroZo.Services.Configuration;
 

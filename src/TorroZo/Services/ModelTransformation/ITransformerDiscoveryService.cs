@@ -1,6 +1,7 @@
 using TorroZo.Common.ModelTransformation;
+using TorroZo.Services.ModelTransformation;
 
-namespace TorroZo.Services.ModelTransformation;
+namespace TorroZo.Common.Hosting.ModelTransformation;
 
 /// <summary>
 /// Service that automatically discovers and registers model transformers

@@ -8,7 +8,7 @@ namespace TorroZo.Common.Hosting.Extensions;
 /// Exact names are matched before substrings, and the substring arms run in order, so a name
 /// containing both "WebApi" and "Console" resolves to WebApi.
 /// </summary>
-public static class AppTypeExtensions
+public static class OeAppTypeDetection
 {
     /// <summary>
     /// Get AppType from AppConfig class type (static method)
@@ -67,9 +67,9 @@ public static class AppTypeExtensions
     }
     
     /// <summary>
-    /// Get AppType from IAppConfig interface (extension method)
+    /// Get AppType from IAppConfig interface
     /// </summary>
-    public static OeAppType GetAppType(this IAppConfig appConfig)
+    public static OeAppType GetAppType(IAppConfig appConfig)
     {
         var configType = appConfig.GetType();
         
