@@ -78,15 +78,33 @@ public class RecordingPhase(string name, int order, List<string> log, bool failS
 }
 
 /// <summary>
-/// The tests' AppConfig.
+/// Keeps the warnings logged through it.
+/// </summary>
+public sealed class RecordingLogger : ILogger
+{
+    public List<string> Warnings { get; } = [];
+
+    public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+    public bool IsEnabled(LogLevel logLevel) => true;
+
+    public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception,
+        Func<TState, Exception?, string> formatter)
+    {
+        if (logLevel == LogLevel.Warning) Warnings.Add(formatter(state, exception));
+    }
+}
+
+/// <summary>
+/// The tests' AppConfig; its Logger records warnings.
 /// </summary>
 public class TestConsoleAppConfig : BaseAppConfig
 {
     public TestConsoleAppConfig(string json, ILogger logger, TorroZoPathResolver pathResolver)
-        : base(json, logger, pathResolver)
+        : base(json, new RecordingLogger(), pathResolver)
     {
         AppType = OeAppType.Console;
     }
 
     public string? this[string key] => Configuration[key];
+    public List<string> Warnings => ((RecordingLogger)Logger!).Warnings;
 }
