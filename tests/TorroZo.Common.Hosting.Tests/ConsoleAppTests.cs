@@ -28,15 +28,18 @@ public sealed class StopWhenStarted(
     TestConsoleAppConfig config,
     TorroZoApplicationLifetime lifetime,
     ShutdownRecorder recorder,
-    IHostApplicationLifetime host) : IHostedService
+    IHostApplicationLifetime host,
+    IServiceProvider services) : IHostedService
 {
     public TestConsoleAppConfig Config => config;
     public ShutdownRecorder Recorder => recorder;
     public CancellationToken ApplicationToken { get; private set; }
+    public bool HasGreeter { get; private set; }
 
     public Task StartAsync(CancellationToken cancellationToken)
     {
         ApplicationToken = lifetime.GetApplicationCancellationToken();
+        HasGreeter = services.CreateScope().ServiceProvider.GetService<Di.Greeter>() is not null;
         host.ApplicationStarted.Register(host.StopApplication);
         return Task.CompletedTask;
     }
@@ -54,17 +57,21 @@ public class ConsoleAppTests
             .Write("configs/appsettings.init.json", """{"torrozo": {"application": {"name": "demo"}}}""");
         var log = new List<string>();
         StopWhenStarted? stopper = null;
+        var journal = new BootstrapJournal();
 
         await OeConsoleApp.RunAsync<TestConsoleAppConfig>([], "ConsoleTest",
-            builder => builder.Services.AddHostedService(
+            builder => builder.Services.AddSingleton(journal).AddHostedService(
                 provider => stopper = ActivatorUtilities.CreateInstance<StopWhenStarted>(provider)),
             options =>
             {
                 options.EnableFileLogging = false;
+                options.DependencyInjectionOptions = di => di.ExcludeServiceTypes.Add(typeof(Di.Greeter));
                 options.AddPhase(new RecordingPhase("Probe", 400, log));
             });
 
         Assert.Equal(["Probe:start", "Probe:stop"], log);
+        Assert.Equal(["early.json:none", "late.json:none"], journal.Runs);
+        Assert.False(stopper!.HasGreeter);
         Assert.Equal("demo", stopper!.Config["torrozo:application:name"]);
         Assert.True(stopper.ApplicationToken.IsCancellationRequested);
         Assert.True(stopper.Recorder.Prepared);
