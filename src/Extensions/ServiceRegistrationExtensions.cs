@@ -365,8 +365,7 @@ public static class ServiceRegistrationExtensions
             // a hosted service.
             try
             {
-                // A null method, which happens when no matching overload is found, silently skips
-                // the IHostedService registration.
+                // A null method silently skips the IHostedService registration.
                 addHostedServiceMethod?.Invoke(null, [services]);
             }
             catch (Exception ex)
