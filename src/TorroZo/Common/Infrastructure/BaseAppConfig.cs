@@ -25,7 +25,6 @@ public abstract class BaseAppConfig : IAppConfig
     protected BaseAppConfig(string json, ILogger logger, TorroZoPathResolver pathResolver)
     {
         Logger = logger;
-        PathResolver = pathResolver;
         Configuration = new ConfigurationBuilder()
             .AddJsonStream(new MemoryStream(Encoding.UTF8.GetBytes(json)))
             .Build();
@@ -41,9 +40,6 @@ public abstract class BaseAppConfig : IAppConfig
 
     /// <summary>The configuration this AppConfig was built from.</summary>
     protected IConfiguration Configuration { get; }
-
-    /// <summary>Path resolver handed in by the host.</summary>
-    protected TorroZoPathResolver PathResolver { get; }
 
     public ILogger? Logger { get; }
     public ProviderConfig? Cache { get; }
