@@ -1,6 +1,7 @@
 namespace TorroZo.Common.Hosting.Configuration;
 
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using Microsoft.Extensions.Configuration;
@@ -31,8 +32,8 @@ public static class ConfigurationExtensions
 
         // Build nested dictionary starting with the section key at the root
         var rootDictionary = new Dictionary<string, object>();
-        // A section that only holds a value comes back keyed by its own key, so the result nests
-        // that key twice.
+        // A section that only holds a value comes back keyed by its own key; the value is written
+        // once under the section name.
         var sectionData = BuildNestedDictionary(section);
 
         // Wrap the section data with the section key when it has content
@@ -40,7 +41,7 @@ public static class ConfigurationExtensions
         {
             // A section whose children are all empty or null leaves the root empty, and "{}" is
             // returned.
-            rootDictionary[sectionName] = sectionData;
+            rootDictionary[sectionName] = section.GetChildren().Any() ? sectionData : sectionData[section.Key];
         }
 
         return JsonSerializer.Serialize(rootDictionary);
@@ -62,7 +63,7 @@ public static class ConfigurationExtensions
             var childData = BuildNestedDictionary(child);
             if (childData.Any())
             {
-                rootDictionary[child.Key] = childData;
+                rootDictionary[child.Key] = child.GetChildren().Any() ? childData : childData[child.Key];
             }
         }
 
@@ -127,8 +128,9 @@ public static class ConfigurationExtensions
         if (int.TryParse(value, out var intValue))
             return intValue;
 
-        // Try to parse as double
-        if (double.TryParse(value, out var doubleValue))
+        // Try to parse as double, the same on every machine; a non-finite result stays a string
+        if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var doubleValue)
+            && double.IsFinite(doubleValue))
             return doubleValue;
 
         // Return as string

@@ -10,7 +10,7 @@ namespace TorroZo.Common.Hosting.Tests;
 public class SettingsTests
 {
     private const string BaseSettings = """
-        {"tzt": {"layer": "base", "fromDev": "base", "fromEnv": "base",
+        {"AllowedHosts": "*", "tzt": {"layer": "base", "fromDev": "base", "fromEnv": "base",
                  "expanded": "${TZT_VALUE}", "defaulted": "${TZT_MISSING:-fallback}", "hook": "${TZT_UNSET}"}}
         """;
 
@@ -32,6 +32,7 @@ public class SettingsTests
 
         var config = Registered<TestConsoleAppConfig>(builder);
         Assert.Equal("base", config["tzt:layer"]);
+        Assert.Equal("*", config["AllowedHosts"]);
         Assert.Equal("dev", config["tzt:fromDev"]);
         Assert.Equal("env", config["tzt:fromEnv"]);
         Assert.Equal("from variable", config["tzt:expanded"]);
