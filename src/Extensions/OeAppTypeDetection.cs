@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace TorroZo.Common.Hosting.Extensions;
 
@@ -23,13 +24,13 @@ public static class OeAppTypeDetection
             
         if (appTypeField != null)
         {
-            // Create instance with an empty string and null argument to read field value
+            // Create instance the way ConfigureOeApp does, from an empty JSON object, to read the field value
             try
             {
-                // Needs a constructor that accepts a string and a nullable second argument; if no
+                // Needs the AppConfig constructor (string json, ILogger, TorroZoPathResolver); if no
                 // such constructor matches or it throws, the catch sends control to the attribute
                 // check instead of failing.
-                var instance = Activator.CreateInstance(type, "", null);
+                var instance = Activator.CreateInstance(type, "{}", NullLogger.Instance, null);
                 if (instance != null)
                 {
                     // The null-forgiving operator does not stop a throw: if the field holds null

@@ -34,8 +34,8 @@ public class TransformerDiscoveryService : ITransformerDiscoveryService, ISingle
         {
             try
             {
-                // A null instance means construction failed and was already logged inside
-                // CreateTransformerInstance; the type is skipped without counting it.
+                // Construction failures reach the handler below, which logs them and throws only
+                // when ThrowOnInstantiationErrors is set.
                 var transformerInstance = CreateTransformerInstance(transformerType);
                 if (transformerInstance != null)
                 {
@@ -54,8 +54,6 @@ public class TransformerDiscoveryService : ITransformerDiscoveryService, ISingle
                     ex,
                     message);
 
-                // Only exceptions thrown by RegisterTransformer reach this handler, because
-                // instantiation failures are caught earlier and turned into null.
                 if ( options.ThrowOnInstantiationErrors)
                 {
                     throw new InvalidOperationException(message, ex);
@@ -121,6 +119,12 @@ public class TransformerDiscoveryService : ITransformerDiscoveryService, ISingle
         if (options.AssembliesToScan.Any())
         {
             return options.AssembliesToScan;
+        }
+
+        // Specific transformer types override pattern-based discovery: scan their assemblies
+        if (options.IncludeTransformerTypes.Any())
+        {
+            return options.IncludeTransformerTypes.Select(type => type.Assembly).Distinct();
         }
 
         // If auto-discovery is disabled, return empty
@@ -258,7 +262,7 @@ public class TransformerDiscoveryService : ITransformerDiscoveryService, ISingle
             return false;
 
         // Check if internal types are allowed
-        if (!type.IsPublic && !options.IncludeInternalTypes)
+        if (!type.IsVisible && !options.IncludeInternalTypes)
             return false;
 
         // Check include/exclude type filters
@@ -329,23 +333,11 @@ public class TransformerDiscoveryService : ITransformerDiscoveryService, ISingle
     /// </summary>
     private IModelTransformer? CreateTransformerInstance(Type transformerType)
     {
-        try
-        {
-            // Requires a public parameterless constructor; constructor exceptions surface wrapped
-            // in TargetInvocationException.
-            var instance = Activator.CreateInstance(transformerType);
-            // A non-null result is expected here, since IsTransformerType already checked
-            // assignability.
-            return instance as IModelTransformer;
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(
-                ex,
-                "Failed to create instance of transformer: {TransformerType}",
-                transformerType.FullName);
-            
-            return null;
-        }
+        // Requires a public parameterless constructor; constructor exceptions surface wrapped
+        // in TargetInvocationException.
+        var instance = Activator.CreateInstance(transformerType);
+        // A non-null result is expected here, since IsTransformerType already checked
+        // assignability.
+        return instance as IModelTransformer;
     }
 }

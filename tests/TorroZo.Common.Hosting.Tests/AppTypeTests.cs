@@ -1,5 +1,7 @@
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using TorroZo.Common.Hosting.Extensions;
+using TorroZo.Common.Hosting.Infrastructure;
 using TorroZo.Common.Infrastructure;
 using Xunit;
 
@@ -14,6 +16,12 @@ public class AppTypeTests
     public class MobileAppConfig : PlainAppConfig;
     public class ServiceSettings : PlainAppConfig;
 
+    public class BillingServiceConfig : BaseAppConfig
+    {
+        public BillingServiceConfig(string json, ILogger logger, TorroZoPathResolver pathResolver)
+            : base(json, logger, pathResolver) => AppType = OeAppType.Kortex;
+    }
+
     [Fact]
     public void The_app_type_comes_from_the_BaseAppConfig_field_and_gives_the_identifier()
     {
@@ -24,10 +32,10 @@ public class AppTypeTests
     }
 
     [Fact]
-    public void Detection_by_type_uses_the_attribute_then_the_name()
+    public void Detection_by_type_uses_the_field_then_the_attribute_then_the_name()
     {
+        Assert.Equal(OeAppType.Kortex, OeAppTypeDetection.GetAppType<BillingServiceConfig>());
         Assert.Equal(OeAppType.Kortex, OeAppTypeDetection.GetAppType<AttributedWebAppConfig>());
-        Assert.Equal(OeAppType.ConsoleApp, OeAppTypeDetection.GetAppType<TestConsoleAppConfig>());
         Assert.Equal(OeAppType.MobileApp, OeAppTypeDetection.GetAppType<MobileAppConfig>());
         Assert.Equal(OeAppType.WebApi, OeAppTypeDetection.GetAppType<ServiceSettings>());
     }

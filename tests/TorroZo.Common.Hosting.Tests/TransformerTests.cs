@@ -31,6 +31,8 @@ namespace TorroZo.Common.Hosting.Tests
 
     public class TransformerTests
     {
+        public class NestedTransformer : IModelTransformer;
+
         private static readonly Type[] Concrete = [typeof(OrderTransformer), typeof(InternalTransformer), typeof(OtherTransformer)];
 
         private static TransformerDiscoveryOptions TestOptions(Action<TransformerDiscoveryOptions>? configure = null)
@@ -60,6 +62,7 @@ namespace TorroZo.Common.Hosting.Tests
         {
             { _ => { }, [.. Concrete, typeof(NeedsArgumentTransformer)] },
             { o => o.IncludeInternalTypes = false, [typeof(OrderTransformer), typeof(OtherTransformer), typeof(NeedsArgumentTransformer)] },
+            { o => { o.IncludeInternalTypes = false; o.IncludeNamespacePatterns = ["TorroZo.Common.Hosting.Tests"]; }, [typeof(NestedTransformer)] },
             { o => o.IncludeAbstractTypes = true, [.. Concrete, typeof(NeedsArgumentTransformer), typeof(AbstractTransformer)] },
             { o => o.IncludeNamespacePatterns = ["*.Other"], [typeof(OtherTransformer)] },
             { o => o.ExcludeNamespacePatterns = ["*.Other"], [typeof(OrderTransformer), typeof(InternalTransformer), typeof(NeedsArgumentTransformer)] },
@@ -88,6 +91,20 @@ namespace TorroZo.Common.Hosting.Tests
             var found = await discovery.DiscoverTransformerTypesAsync(TestOptions(filter));
 
             Assert.Equal(expected.ToHashSet(), found.ToHashSet());
+        }
+
+        [Fact]
+        public async Task ForTypes_registers_the_named_types_and_instantiation_errors_throw_when_asked()
+        {
+            var discovery = new TransformerDiscoveryService(NullLogger<TransformerDiscoveryService>.Instance);
+            var recorder = new RecordingTransformationService();
+
+            await discovery.DiscoverAndRegisterTransformersAsync(recorder, TransformerDiscoveryOptions.ForTypes(typeof(OrderTransformer), typeof(OtherTransformer)));
+            Assert.Equal([typeof(OrderTransformer), typeof(OtherTransformer)], recorder.Registered.ToHashSet());
+
+            var options = TransformerDiscoveryOptions.ForTypes(typeof(NeedsArgumentTransformer));
+            options.ThrowOnInstantiationErrors = true;
+            await Assert.ThrowsAsync<InvalidOperationException>(() => discovery.DiscoverAndRegisterTransformersAsync(recorder, options));
         }
 
         [Fact]
