@@ -305,8 +305,9 @@ public class KortexConfigurationService : TorroZoBackgroundService
                 // for health.
                 _consecutiveFailures++;
                 
-                // Wait a bit longer before retrying after unexpected errors
-                await Task.Delay(TimeSpan.FromMinutes(1), cancellationToken);
+                // Wait a bit longer before retrying after unexpected errors; cancellation ends the wait
+                // without throwing, and the loop then ends
+                await Task.Delay(TimeSpan.FromMinutes(1), cancellationToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
             }
         }
         

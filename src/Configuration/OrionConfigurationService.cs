@@ -308,8 +308,9 @@ public class OrionConfigurationService : TorroZoBackgroundService
                 // Errors here add to the same failure counter that retry exhaustion uses.
                 ConsecutiveFailures++;
                 
-                // Continue the loop after a short delay to avoid tight error loops
-                await Task.Delay(TimeSpan.FromMinutes(1), cancellationToken);
+                // Continue the loop after a short delay to avoid tight error loops; cancellation ends the wait
+                // without throwing, and the loop then ends
+                await Task.Delay(TimeSpan.FromMinutes(1), cancellationToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
             }
         }
         

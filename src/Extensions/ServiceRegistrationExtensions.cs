@@ -540,16 +540,17 @@ public static class ServiceRegistrationExtensions
             return true;
         
         // Exclude collection interfaces and common .NET framework interfaces
-        var interfaceName = interfaceType.Name;
-        var frameworkPrefixes = new[]
+        var interfaceName = interfaceType.Name.Split('`')[0];
+        var frameworkNames = new[]
         {
             "IAsyncEnumerable", "IEnumerable", "ICollection", "IList", "IDictionary",
-            "IReadOnly", "IComparable", "IEquatable", "ICloneable"
+            "IReadOnlyCollection", "IReadOnlyList", "IReadOnlyDictionary", "IReadOnlySet",
+            "IComparable", "IEquatable", "ICloneable"
         };
         
-        // Ordinal, case-sensitive prefix matching also excludes user interfaces whose names start
-        // with these prefixes, such as "IListProvider".
-        if (frameworkPrefixes.Any(prefix => interfaceName.StartsWith(prefix, StringComparison.Ordinal)))
+        // Whole names without the generic arity, so user interfaces that only start with one of
+        // them, such as "IListProvider", are kept.
+        if (frameworkNames.Contains(interfaceName, StringComparer.Ordinal))
             return true;
             
         // Exclude interfaces from specific framework namespaces

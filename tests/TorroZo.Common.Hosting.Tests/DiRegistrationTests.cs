@@ -11,7 +11,8 @@ using Xunit;
 namespace TorroZo.Common.Hosting.Tests.Di
 {
     public interface IGreeter;
-    public class Greeter : IGreeter, IOEliteService;
+    public interface IListingService;
+    public class Greeter : IGreeter, IListingService, IOEliteService;
     public class SingletonThing : ISingletonService, IOEliteService;
     public class TransientThing : ITransientService, IOEliteService;
     public class Order;
@@ -54,6 +55,7 @@ namespace TorroZo.Common.Hosting.Tests
             using var provider = services.BuildServiceProvider();
             using var scope = provider.CreateScope();
             Assert.Same(scope.ServiceProvider.GetRequiredService<Greeter>(), scope.ServiceProvider.GetRequiredService<IGreeter>());
+            Assert.Same(scope.ServiceProvider.GetRequiredService<Greeter>(), scope.ServiceProvider.GetRequiredService<IListingService>());
         }
 
         [Fact]
