@@ -58,10 +58,10 @@ public static class OeAppTypeDetection
             "PlatformAppConfig" => OeAppType.Platform,
             "KortexAppConfig" => OeAppType.Kortex,
             "ObeliskAppConfig" => OeAppType.Obelisk,
-            "OeSterlingAppConfig" => OeAppType.Sterling,
+            "OeSterlingAppConfig" => OeAppType.OeSterling,
             var name when name.Contains("WebApi") => OeAppType.WebApi,
             var name when name.Contains("WebApp") => OeAppType.WebApp,
-            var name when name.Contains("Console") => OeAppType.ConsoleApp,
+            var name when name.Contains("Console") => OeAppType.Console,
             var name when name.Contains("Mobile") => OeAppType.MobileApp,
             _ => OeAppType.WebApi // Default fallback
         };
@@ -103,10 +103,10 @@ public static class OeAppTypeDetection
             "PlatformAppConfig" => OeAppType.Platform,
             "KortexAppConfig" => OeAppType.Kortex,
             "ObeliskAppConfig" => OeAppType.Obelisk,
-            "OeSterlingAppConfig" => OeAppType.Sterling,
+            "OeSterlingAppConfig" => OeAppType.OeSterling,
             var name when name.Contains("WebApi") => OeAppType.WebApi,
             var name when name.Contains("WebApp") => OeAppType.WebApp,
-            var name when name.Contains("Console") => OeAppType.ConsoleApp,
+            var name when name.Contains("Console") => OeAppType.Console,
             var name when name.Contains("Mobile") => OeAppType.MobileApp,
             _ => OeAppType.WebApi
         };

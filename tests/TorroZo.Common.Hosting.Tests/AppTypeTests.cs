@@ -55,7 +55,7 @@ public class AppTypeTests
     [Theory]
     [InlineData(OeAppType.Origin, "originauth")]
     [InlineData(OeAppType.ExpressUi, "apex")]
-    [InlineData(OeAppType.Sterling, "oesterling")]
+    [InlineData(OeAppType.OeSterling, "oesterling")]
     public void Identifiers_differ_from_the_type_names_where_the_platform_says_so(OeAppType type, string identifier)
     {
         Assert.Equal(identifier, new PlainAppConfig().GetAppTypeIdentifier(type));

@@ -1,7 +1,7 @@
 namespace TorroZo.Common.Infrastructure;
 
 /// <summary>
-/// Kinds of TorroZo applications; OeSterling/Sterling and Console/ConsoleApp each name one value.
+/// Kinds of TorroZo applications.
 /// </summary>
 public enum OeAppType
 {
@@ -9,13 +9,11 @@ public enum OeAppType
     Kortex,
     Obelisk,
     OeSterling,
-    Sterling = OeSterling,
     Orion,
     Origin,
     ExpressUi,
     WebApi,
     WebApp,
     Console,
-    ConsoleApp = Console,
     MobileApp
 }
