@@ -122,13 +122,13 @@ public class OeConsoleApp : OeApp
             .FirstOrDefault()?.DependencyInjectionOptions;
 
         // Configure service collection using reflection to call with dynamic type
-        var configureOeConsoleAppMethod = typeof(ApplicationLifecycleExtensions)
+        var configureOeAppMethod = typeof(ApplicationLifecycleExtensions)
             .GetMethod("ConfigureOeApp")
             ?.MakeGenericMethod(_appConfigType);
 
         // If ConfigureOeApp is not found, GetMethod returns null and the call is skipped without
         // any error; the arguments are passed in the order of that method's parameters.
-        configureOeConsoleAppMethod?.Invoke(null, [
+        configureOeAppMethod?.Invoke(null, [
             builder,
             null, // args
             "DOTNET_ENVIRONMENT",

@@ -59,7 +59,7 @@ public static class ServiceRegistrationExtensions
     {
         // Dedup is by simple name, so two assemblies with the same name but different versions or
         // paths only count once. The first one seen wins.
-        var result = new HashSet<string>(); // Track by assembly name to avoid duplicates
+        var seenAssemblyNames = new HashSet<string>(); // Track by assembly name to avoid duplicates
         var assemblies = new List<Assembly>();
         
         // Always start with the entry assembly
@@ -80,7 +80,7 @@ public static class ServiceRegistrationExtensions
                 // The entry assembly is added before any filter is applied. ApplyAssemblyFilters
                 // can still drop it later.
                 assemblies.Add(entryAssembly);
-                result.Add(entryAssemblyName);
+                seenAssemblyNames.Add(entryAssemblyName);
             }
         }
 
@@ -101,10 +101,10 @@ public static class ServiceRegistrationExtensions
         foreach (var assembly in allLoadedAssemblies)
         {
             var assemblyName = assembly.GetName().Name;
-            if (assemblyName is not null && !result.Contains(assemblyName))
+            if (assemblyName is not null && !seenAssemblyNames.Contains(assemblyName))
             {
                 assemblies.Add(assembly);
-                result.Add(assemblyName);
+                seenAssemblyNames.Add(assemblyName);
             }
         }
         
@@ -137,14 +137,14 @@ public static class ServiceRegistrationExtensions
                     try
                     {
                         var assemblyName = AssemblyName.GetAssemblyName(assemblyFile).Name;
-                        if (assemblyName is not null && !result.Contains(assemblyName))
+                        if (assemblyName is not null && !seenAssemblyNames.Contains(assemblyName))
                         {
                             // LoadFrom runs only after GetAssemblyName succeeds. That reads the
                             // file's metadata without loading it, so non-.NET or broken files are
                             // skipped cheaply.
                             var assembly = Assembly.LoadFrom(assemblyFile);
                             assemblies.Add(assembly);
-                            result.Add(assemblyName);
+                            seenAssemblyNames.Add(assemblyName);
                         }
                     }
                     catch
