@@ -254,7 +254,7 @@ public static class BootstrapExtensions
 
                 // Only InvalidOperationException is rethrown; other failures are logged and yield
                 // null, which AddOeApp then reports as unconstructable.
-                if (actualException is InvalidOperationException invalidOperationException)
+                if (actualException is InvalidOperationException)
                 {
                     throw new InvalidOperationException(actualException.Message, actualException);
                 }

@@ -523,12 +523,10 @@ public class KortexConfigurationService : TorroZoBackgroundService
             // Property names are matched case-insensitively. Because Configuration is typed as
             // object, the deserializer produces a JsonElement for it, which is then flattened by
             // FlattenJsonElement.
-            var result = JsonSerializer.Deserialize<KortexConfigurationResponse>(responseContent, new JsonSerializerOptions
+            return JsonSerializer.Deserialize<KortexConfigurationResponse>(responseContent, new JsonSerializerOptions
             {
                 PropertyNameCaseInsensitive = true
             });
-            
-            return result;
         }
         catch (Exception ex)
         {

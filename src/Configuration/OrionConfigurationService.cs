@@ -541,10 +541,8 @@ public class OrionConfigurationService : TorroZoBackgroundService
             var responseContent = await response.Content.ReadAsStringAsync();
             // Configuration is typed object, so System.Text.Json fills it with a JsonElement,
             // which FlattenConfiguration handles.
-            var orionResponse = JsonSerializer.Deserialize<OrionConfigurationResponse>(responseContent, 
+            return JsonSerializer.Deserialize<OrionConfigurationResponse>(responseContent, 
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-
-            return orionResponse;
         }
         catch (Exception e)
         {
